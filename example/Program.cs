@@ -38,7 +38,7 @@ namespace EndfieldSuits.Example {
             Console.WriteLine($"J4 Perlica talking at amplitude 0.15: mouth open {face.GetBlendShapeWeight(1):F1} + rounded {face.GetBlendShapeWeight(2):F1}");
 
             Transform model = theirs.replacementModel.transform;
-            Vector3 eyes = Eyes(mine), toLocal = eyes - Eyes(theirs);
+            Vector3 eyes = Host.Eyes(mine), toLocal = eyes - Host.Eyes(theirs);
             Console.WriteLine($"J5 Perlica's head turned {Vector3.Angle(model.FindBone("spine.004").forward, model.forward):F1} degrees of the " +
                 $"{Vector3.Angle(new Vector3(toLocal.x, 0f, toLocal.z), model.forward):F1} toward the local player");
 
@@ -46,14 +46,14 @@ namespace EndfieldSuits.Example {
             Console.WriteLine($"J6 local camera height {camera.position.y:F3}, Zhuang Fangyi's eye height {eyes.y:F3}, stock camera height 1.600");
 
             Transform arms = mine.replacementViewModel.transform;
-            Console.WriteLine($"J9 Zhuang Fangyi's first-person right palm at {Palm(arms.FindBone("hand.R"))}, the stock palm at {Palm(local.playerModelArmsMetarig.FindBone("hand.R"))}");
+            Console.WriteLine($"J9 Zhuang Fangyi's first-person right palm at {Host.Palm(arms.FindBone("hand.R"))}, the stock palm at {Host.Palm(local.playerModelArmsMetarig.FindBone("hand.R"))}");
             float Widest(string finger) => arms.GetComponentsInChildren<Transform>(true).Where(bone => System.Text.RegularExpressions.Regex.IsMatch(bone.name, finger))
                 .Max(bone => Quaternion.Angle(Quaternion.identity, bone.localRotation));
             Console.WriteLine($"J10 Zhuang Fangyi's finger joints turned from rest at most: thumb {Widest(@"^finger1\.[LR]$"):F1} and {Widest(@"^finger1\.[LR]\.001$"):F1} " +
                 $"(limits 35 and 40), others {Widest(@"^finger[2-5]\.[LR]$"):F1} and {Widest(@"^finger[2-5]\.[LR]\.001$"):F1} (limits 65 and 75); the stock fingers are at 80.0");
 
             Console.WriteLine($"J8 Perlica's shovel while rendering {renderedShovel}, after the frame {shovel.transform.position}; " +
-                $"Perlica's right palm {Palm(model.FindBone("hand.R"))}, the stock right palm {Palm(other.thisPlayerBody.FindBone("hand.R"))}");
+                $"Perlica's right palm {Host.Palm(model.FindBone("hand.R"))}, the stock right palm {Host.Palm(other.thisPlayerBody.FindBone("hand.R"))}");
 
             // The game puts its camera back, so the rays need the eye height added.
             camera.localPosition = new Vector3(0f, 1.6f, 0f);
@@ -84,17 +84,6 @@ namespace EndfieldSuits.Example {
             SkinnedMeshRenderer dead = theirs.replacementDeadBody.GetComponentInChildren<SkinnedMeshRenderer>(true);
             Console.WriteLine($"J3 J4 Perlica dies: the dead body's eyes {dead.GetBlendShapeWeight(0):F0}, its mouth {dead.GetBlendShapeWeight(1) + dead.GetBlendShapeWeight(2):F0}; " +
                 $"the living model's mouth {face.GetBlendShapeWeight(1) + face.GetBlendShapeWeight(2):F0}");
-        }
-
-        private static Vector3 Eyes(BodyReplacementBase replacement) {
-            Transform model = replacement.replacementModel.transform;
-            return (model.FindBone("faceLfIrisJoint").position + model.FindBone("faceRtIrisJoint").position) * 0.5f;
-        }
-
-        // Halfway from the wrist to the knuckles of the index and little fingers.
-        internal static Vector3 Palm(Transform wrist) {
-            string side = wrist.name.Substring(wrist.name.Length - 1);
-            return (wrist.position * 2f + wrist.FindBone($"finger2.{side}").position + wrist.FindBone($"finger5.{side}").position) * 0.25f;
         }
     }
 }

@@ -57,9 +57,10 @@ namespace UnityEngine {
         private readonly Dictionary<string, string> tags = new Dictionary<string, string>();
         public Material(Shader shader) => this.shader = shader;
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => colors.TryGetValue("_Color", out Color value) ? value : default; set => SetColor("_Color", value); }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
         public void SetFloat(string name, float value) => floats[name] = value;
+        public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : default;
         public void SetColor(string name, Color value) => colors[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture value) ? value : null;
         public void SetTexture(string name, Texture value) => textures[name] = value;
