@@ -17,7 +17,6 @@ namespace UnityEngine {
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3 {

@@ -17,7 +17,6 @@ namespace UnityEngine {
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         public static void Destroy(Object obj) {
             if (!obj) return;
@@ -38,6 +37,14 @@ namespace UnityEngine {
             obj.destroyed = true;
         }
 
+        // A component joins the scene: Awake, and OnEnable where it is active.
+        internal static void Activate(Component component) {
+            Scene.Add(component);
+            if (!(component is MonoBehaviour behaviour)) return;
+            behaviour.Send("Awake");
+            if (behaviour.isActiveAndEnabled) behaviour.Send("OnEnable");
+        }
+
         // Copies the object's hierarchy: new game objects and components, references inside it
         // pointing into the copy, and Awake and OnEnable run on the new behaviours.
         public static GameObject Instantiate(GameObject original) {
@@ -49,7 +56,7 @@ namespace UnityEngine {
             // The copy is a root, placed where the original stands.
             copy.transform.Detach();
             copy.transform.SetPositionAndRotation(root.position, root.rotation);
-            foreach (Component component in created.OfType<Component>()) copy.Start(component);
+            foreach (Component component in created.OfType<Component>()) Activate(component);
             return copy;
         }
     }
@@ -68,16 +75,10 @@ namespace UnityEngine {
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.gameObject = this;
             components.Add(component);
-            Start(component);
+            Activate(component);
             return component;
         }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        internal void Start(Component component) {
-            Scene.Add(component);
-            if (!(component is MonoBehaviour behaviour)) return;
-            behaviour.Send("Awake");
-            if (behaviour.isActiveAndEnabled) behaviour.Send("OnEnable");
-        }
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
