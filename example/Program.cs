@@ -64,7 +64,7 @@ namespace EndfieldSuits.Example {
             Console.WriteLine($"J7 local hover ray from {hover}, grab ray from {local.interactRay.origin} (camera at {camera.position}); " +
                 $"the other's hover ray from {other.interactRay.origin} (camera at {other.gameplayCamera.transform.position})");
 
-            float began = -1f, ended = -1f, next = -1f, peak = 0f;
+            float began = -1f, ended = -1f, next = -1f, peak = 0f, lastShut = 0f;
             for (int frame = 0; frame < 13 * 60 && next < 0f; frame++) {
                 Time.RunFrame(1f / 60f);
                 float weight = face.GetBlendShapeWeight(0);
@@ -72,12 +72,13 @@ namespace EndfieldSuits.Example {
                     if (weight > 0f) began = Time.time;
                 } else if (ended < 0f) {
                     peak = Math.Max(peak, weight);
-                    if (weight == 0f) ended = Time.time;
+                    if (weight == 0f) ended = lastShut;
+                    else lastShut = Time.time;
                 } else if (weight > 0f) {
                     next = Time.time;
                 }
             }
-            Console.WriteLine($"J3 Perlica's eyes close to {peak:F0} and open again within {ended - began:F3} s, the next blink {next - began:F2} s after the first");
+            Console.WriteLine($"J3 Perlica's eyes close to {peak:F0} and reopen, the lids moving for {ended - began:F3} s (frames of {1f / 60f:F3} s), the next blink {next - began:F2} s after the first");
 
             other.isPlayerDead = true;
             Host.Run(0.5f);
