@@ -14,17 +14,19 @@ namespace EndfieldSuits.Tests {
             BodyReplacementBase theirs = Wear(Round.Other, "Perlica");
             SkinnedMeshRenderer face = theirs.replacementModel.GetComponentInChildren<SkinnedMeshRenderer>(true);
             var starts = new List<float>();
-            float peak = 0f, last = 0f, closedFor = 0f;
+            float peak = 0f, last = 0f, closedFor = 0f, reopened = 0f;
             for (int frame = 0; frame < 13 * 60 && starts.Count < 2; frame++) {
                 Time.RunFrame(1f / 60f);
                 float weight = face.GetBlendShapeWeight(0);
                 if (weight > 0f && last == 0f) starts.Add(Time.time);
                 if (weight > 0f && starts.Count == 1) (peak, closedFor) = (Math.Max(peak, weight), Time.time - starts[0]);
+                if (weight == 0f && last > 0f) reopened = Time.time;
                 last = weight;
             }
             Assert.Equal(100f, peak);
             Assert.InRange(closedFor, 0f, 0.195f);
-            Assert.InRange(starts[1] - starts[0], 2.3f, 6.2f);
+            // The next blink is due 2.3 to 6 s after the eyes reopen, and starts on the frame after that.
+            Assert.InRange(starts[1] - reopened, 2.3f, 6f + 1f / 60f);
 
             Round.Other.isPlayerDead = true;
             for (int frame = 0; frame < 7 * 60; frame++) {
