@@ -39,8 +39,8 @@ namespace EndfieldSuits.Example {
 
             Transform model = theirs.replacementModel.transform;
             Vector3 eyes = Host.Eyes(mine), toLocal = eyes - Host.Eyes(theirs);
-            Console.WriteLine($"J5 Perlica's head turned {Vector3.Angle(model.FindBone("spine.004").forward, model.forward):F1} degrees of the " +
-                $"{Vector3.Angle(new Vector3(toLocal.x, 0f, toLocal.z), model.forward):F1} toward the local player");
+            Console.WriteLine($"J5 Perlica's head turned {Vector3.Angle(model.FindBone("spine.004").forward, model.forward):F1} degrees toward the local player, " +
+                $"its eyes looking {Vector3.Angle(model.FindBone("eyeLfJoint").forward, toLocal):F1} degrees off the local player's eyes");
 
             Transform camera = local.gameplayCamera.transform;
             Console.WriteLine($"J6 local camera height {camera.position.y:F3}, Zhuang Fangyi's eye height {eyes.y:F3}, stock camera height 1.600");
