@@ -1,19 +1,6 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using GameNetcodeStuff;
-using ModelReplacement;
-using ModelReplacement.AvatarBodyUpdater;
-using ModelReplacement.Monobehaviors;
-using Dissonance;
-using ModelReplacement.Scripts;
-using ModelReplacement.Scripts.Player;
 using UnityEngine;
-using UnityEngine.Rendering;
-using UnityEngine.Rendering.HighDefinition;
 
 namespace EndfieldSuits {
     /// <summary>

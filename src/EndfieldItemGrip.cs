@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
-using ModelReplacement;
 using ModelReplacement.Scripts.Player;
 using UnityEngine;
 

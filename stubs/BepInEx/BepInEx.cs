@@ -58,8 +58,3 @@ namespace BepInEx.Logging {
         private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
     }
 }
-
-namespace BepInEx.Configuration {
-    // The plugin's files import this namespace; they read no settings.
-    public sealed class ConfigFile { }
-}
