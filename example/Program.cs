@@ -26,33 +26,33 @@ namespace EndfieldSuits.Example {
             ModelReplacementAPI.GetPlayerModelReplacement(local, out BodyReplacementBase mine);
             ModelReplacementAPI.GetPlayerModelReplacement(other, out BodyReplacementBase theirs);
 
-            Console.WriteLine($"J2 the local player wears {mine.replacementModel.name} with arms {mine.replacementViewModel.name}, " +
+            Console.WriteLine($"Suit: the local player wears {mine.replacementModel.name} with arms {mine.replacementViewModel.name}, " +
                 $"helmet visor shown: {local.localVisor.gameObject.activeSelf}; the other wears {theirs.replacementModel.name}, arms: {(bool)theirs.replacementViewModel}");
             foreach (Material material in mine.replacementModel.GetComponentsInChildren<SkinnedMeshRenderer>(true)
                 .Concat(mine.replacementViewModel.GetComponentsInChildren<SkinnedMeshRenderer>(true)).SelectMany(renderer => renderer.sharedMaterials).Distinct())
-                Console.WriteLine($"J2   {material.name}: {material.shader.name}, smoothness {material.GetFloat("_Smoothness")}, " +
+                Console.WriteLine($"Suit:   {material.name}: {material.shader.name}, smoothness {material.GetFloat("_Smoothness")}, " +
                     $"cutout {material.GetFloat("_AlphaCutoffEnable")} at {material.GetFloat("_AlphaCutoff")}, double-sided {material.GetFloat("_DoubleSidedEnable")}, " +
                     $"surface {material.GetFloat("_SurfaceType")}, z-write {material.GetFloat("_TransparentZWrite")}, queue {material.renderQueue}");
 
             SkinnedMeshRenderer face = theirs.replacementModel.GetComponentInChildren<SkinnedMeshRenderer>(true);
-            Console.WriteLine($"J4 Perlica talking at amplitude 0.15: mouth open {face.GetBlendShapeWeight(1):F1} + rounded {face.GetBlendShapeWeight(2):F1}");
+            Console.WriteLine($"Mouth: Perlica talking at amplitude 0.15: mouth open {face.GetBlendShapeWeight(1):F1} + rounded {face.GetBlendShapeWeight(2):F1}");
 
             Transform model = theirs.replacementModel.transform;
             Vector3 eyes = Host.Eyes(mine), toLocal = eyes - Host.Eyes(theirs);
-            Console.WriteLine($"J5 Perlica's head turned {Vector3.Angle(model.FindBone("spine.004").forward, model.forward):F1} degrees toward the local player, " +
+            Console.WriteLine($"Gaze: Perlica's head turned {Vector3.Angle(model.FindBone("spine.004").forward, model.forward):F1} degrees toward the local player, " +
                 $"its eyes looking {Vector3.Angle(model.FindBone("eyeLfJoint").forward, toLocal):F1} degrees off the local player's eyes");
 
             Transform camera = local.gameplayCamera.transform;
-            Console.WriteLine($"J6 local camera height {camera.position.y:F3}, Zhuang Fangyi's eye height {eyes.y:F3}, stock camera height 1.600");
+            Console.WriteLine($"Camera: local camera height {camera.position.y:F3}, Zhuang Fangyi's eye height {eyes.y:F3}, stock camera height 1.600");
 
             Transform arms = mine.replacementViewModel.transform;
-            Console.WriteLine($"J9 Zhuang Fangyi's first-person right palm at {Host.Palm(arms.FindBone("hand.R"))}, the stock palm at {Host.Palm(local.playerModelArmsMetarig.FindBone("hand.R"))}");
+            Console.WriteLine($"Hand fit: Zhuang Fangyi's first-person right palm at {Host.Palm(arms.FindBone("hand.R"))}, the stock palm at {Host.Palm(local.playerModelArmsMetarig.FindBone("hand.R"))}");
             float Widest(string finger) => arms.GetComponentsInChildren<Transform>(true).Where(bone => System.Text.RegularExpressions.Regex.IsMatch(bone.name, finger))
                 .Max(bone => Quaternion.Angle(Quaternion.identity, bone.localRotation));
-            Console.WriteLine($"J10 Zhuang Fangyi's finger joints turned from rest at most: thumb {Widest(@"^finger1\.[LR]$"):F1} and {Widest(@"^finger1\.[LR]\.001$"):F1} " +
+            Console.WriteLine($"Fingers: Zhuang Fangyi's finger joints turned from rest at most: thumb {Widest(@"^finger1\.[LR]$"):F1} and {Widest(@"^finger1\.[LR]\.001$"):F1} " +
                 $"(limits 35 and 40), others {Widest(@"^finger[2-5]\.[LR]$"):F1} and {Widest(@"^finger[2-5]\.[LR]\.001$"):F1} (limits 65 and 75); the stock fingers are at 80.0");
 
-            Console.WriteLine($"J8 Perlica's shovel while rendering {renderedShovel}, after the frame {shovel.transform.position}; " +
+            Console.WriteLine($"Held item: Perlica's shovel while rendering {renderedShovel}, after the frame {shovel.transform.position}; " +
                 $"Perlica's right palm {Host.Palm(model.FindBone("hand.R"))}, the stock right palm {Host.Palm(other.thisPlayerBody.FindBone("hand.R"))}");
 
             // The game puts its camera back, so the rays need the eye height added.
@@ -61,7 +61,7 @@ namespace EndfieldSuits.Example {
             Vector3 hover = local.interactRay.origin;
             local.BeginGrabObject();
             other.SetHoverTipAndCurrentInteractTrigger();
-            Console.WriteLine($"J7 local hover ray from {hover}, grab ray from {local.interactRay.origin} (camera at {camera.position}); " +
+            Console.WriteLine($"Rays: local hover ray from {hover}, grab ray from {local.interactRay.origin} (camera at {camera.position}); " +
                 $"the other's hover ray from {other.interactRay.origin} (camera at {other.gameplayCamera.transform.position})");
 
             float began = -1f, ended = -1f, next = -1f, peak = 0f, lastShut = 0f;
@@ -78,12 +78,12 @@ namespace EndfieldSuits.Example {
                     next = Time.time;
                 }
             }
-            Console.WriteLine($"J3 Perlica's eyes close to {peak:F0} and reopen, the lids moving for {ended - began:F3} s (frames of {1f / 60f:F3} s), the next blink {next - began:F2} s after the first");
+            Console.WriteLine($"Blink: Perlica's eyes close to {peak:F0} and reopen, the lids moving for {ended - began:F3} s (frames of {1f / 60f:F3} s), the next blink {next - began:F2} s after the first");
 
             other.isPlayerDead = true;
             Host.Run(0.5f);
             SkinnedMeshRenderer dead = theirs.replacementDeadBody.GetComponentInChildren<SkinnedMeshRenderer>(true);
-            Console.WriteLine($"J3 J4 Perlica dies: the dead body's eyes {dead.GetBlendShapeWeight(0):F0}, its mouth {dead.GetBlendShapeWeight(1) + dead.GetBlendShapeWeight(2):F0}; " +
+            Console.WriteLine($"Death: Perlica dies: the dead body's eyes {dead.GetBlendShapeWeight(0):F0}, its mouth {dead.GetBlendShapeWeight(1) + dead.GetBlendShapeWeight(2):F0}; " +
                 $"the living model's mouth {face.GetBlendShapeWeight(1) + face.GetBlendShapeWeight(2):F0}");
         }
     }
