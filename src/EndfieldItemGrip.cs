@@ -287,7 +287,7 @@ internal sealed class EndfieldItemGrip
             upperArm.position += stockWrist - wrist.position;
             savedRotations.Add((wrist, originalWrist));
             wrist.rotation = targetWrist;
-            foreach (var (humanProximal, humanDistal, armProximal, armDistal, clearance) in fingers)
+            foreach (var (humanProximal, humanDistal, armProximal, armDistal, limit) in fingers)
             {
                 // Each rotation is saved before it changes, so Restore can undo everything in one
                 // pass, any duplicates included.
@@ -296,7 +296,7 @@ internal sealed class EndfieldItemGrip
                     humanDistal.position - humanProximal.position,
                     armDistal.position - armProximal.position);
                 humanProximal.rotation = Quaternion.RotateTowards(Quaternion.identity, turn,
-                    clearance) * humanProximal.rotation;
+                    limit) * humanProximal.rotation;
                 fangyiView?.LimitFingerRotation(humanProximal);
             }
             return true;

@@ -32,7 +32,7 @@ namespace EndfieldSuits {
     /// Clamps first-person finger joints to within 35 to 75 degrees of their rest pose.
     /// </summary>
     internal sealed class FangyiViewModelUpdater : ViewModelUpdater {
-        private readonly List<(Transform finger, Quaternion angle, float limit)> fingers =
+        private readonly List<(Transform finger, Quaternion rest, float limit)> fingers =
             new List<(Transform, Quaternion, float)>();
         public override void AssignViewModelReplacement(GameObject player, GameObject model) {
             base.AssignViewModelReplacement(player, model);
@@ -52,15 +52,15 @@ namespace EndfieldSuits {
         protected override void UpdateViewModel() {
             // Resets fingers to rest before the base update so each clamp measures from rest, not
             // from last frame.
-            foreach ((Transform finger, Quaternion angle, _) in fingers) finger.localRotation = angle;
+            foreach ((Transform finger, Quaternion rest, _) in fingers) finger.localRotation = rest;
             base.UpdateViewModel();
-            foreach ((Transform finger, Quaternion angle, float limit) in fingers)
-                finger.localRotation = Quaternion.RotateTowards(angle, finger.localRotation, limit);
+            foreach ((Transform finger, Quaternion rest, float limit) in fingers)
+                finger.localRotation = Quaternion.RotateTowards(rest, finger.localRotation, limit);
         }
         internal void LimitFingerRotation(Transform finger) {
-            foreach ((Transform joint, Quaternion angle, float limit) in fingers) {
+            foreach ((Transform joint, Quaternion rest, float limit) in fingers) {
                 if (joint == finger) {
-                    joint.localRotation = Quaternion.RotateTowards(angle, joint.localRotation, limit);
+                    joint.localRotation = Quaternion.RotateTowards(rest, joint.localRotation, limit);
                     return;
                 }
             }
